@@ -50,8 +50,8 @@ namespace WpfApplication1
                 while (_IsRun)
                 {
 
-                    // The client is accepted once and never reset, so only one connection is
-                    // served; after it drops, Connected goes false and no new client is accepted.
+                    // A client is accepted when none is held; once it has closed, it is reset
+                    // below, so the next connection is accepted.
                     if (_TcpClient == null)
                     {
                         _TcpClient = _TcpListener.AcceptTcpClient();
@@ -81,6 +81,12 @@ namespace WpfApplication1
                         Print($"HEX:{hex} ASCII:{ascii}");
 
                         Analysis(buffer);
+                    }
+                    else if (_TcpClient.Client.Poll(0, SelectMode.SelectRead) && _TcpClient.Available == 0)
+                    {
+                        // Readable with nothing to read: the client has closed.
+                        _TcpClient.Close();
+                        _TcpClient = null;
                     }
 
                 }
