@@ -36,10 +36,19 @@ namespace WpfApplication1
             if (_IsRun)
                 return;
 
-            // Non-numeric or empty port text throws on the UI thread.
-            int port = Convert.ToInt32(txtPort.Text.Trim());
-            _TcpListener = new TcpListener(new IPEndPoint(IPAddress.Any, port));
-            _TcpListener.Start();                                    //启动监听
+            int port;
+            try
+            {
+                // Port text that is not a number from 0 to 65535, or a port in use, is logged.
+                port = Convert.ToInt32(txtPort.Text.Trim());
+                _TcpListener = new TcpListener(new IPEndPoint(IPAddress.Any, port));
+                _TcpListener.Start();                                    //启动监听
+            }
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException || ex is ArgumentOutOfRangeException || ex is SocketException)
+            {
+                Print(ex.Message);
+                return;
+            }
             _IsRun = true;
             Print($"Listener ({port}) was started");
  
@@ -50,42 +59,63 @@ namespace WpfApplication1
                 while (_IsRun)
                 {
 
-                    // A client is accepted when none is held; once it has closed, it is reset
-                    // below, so the next connection is accepted.
-                    if (_TcpClient == null)
+                    try
                     {
-                        _TcpClient = _TcpListener.AcceptTcpClient();
-                        Print("A new connected! remote:" + _TcpClient.Client.RemoteEndPoint.ToString());
-                        _NetStream = _TcpClient.GetStream();
-                    }
-
-                    // Without this check, the loop calls Read only when bytes are already waiting,
-                    // so it never blocks; when nothing is waiting it spins at full CPU until data
-                    // arrives.
-                    if (_TcpClient.Connected && _NetStream.DataAvailable)
-                    {
-                        Byte[] buffer = null;
-
-                        if (buffer == null || buffer.Length != _TcpClient.Available)
+                        // A client is accepted when none is held; once it has closed, it is reset
+                        // below, so the next connection is accepted.
+                        if (_TcpClient == null)
                         {
-                            // Sized to what has arrived so far, so one packet split across TCP
-                            // segments may be read, logged and analysed as two separate pieces.
-                            buffer = new byte[_TcpClient.Available];
+                            _TcpClient = _TcpListener.AcceptTcpClient();
+                            Print("A new connected! remote:" + _TcpClient.Client.RemoteEndPoint.ToString());
+                            _NetStream = _TcpClient.GetStream();
                         }
 
-                        // 确保读取缓冲区中的所有可用数据
-                        _NetStream.Read(buffer, 0, buffer.Length);
+                        // Without this check, the loop calls Read only when bytes are already waiting,
+                        // so it never blocks; when nothing is waiting it spins at full CPU until data
+                        // arrives.
+                        if (_TcpClient.Connected && _NetStream.DataAvailable)
+                        {
+                            Byte[] buffer = null;
 
-                        string hex = BitConverter.ToString(buffer, 0, buffer.Length).Replace("-", "");
-                        string ascii = System.Text.Encoding.ASCII.GetString(buffer, 0, buffer.Length).Trim('\0');
-                        Print($"HEX:{hex} ASCII:{ascii}");
+                            if (buffer == null || buffer.Length != _TcpClient.Available)
+                            {
+                                // Sized to what has arrived so far; the rest of a packet split across
+                                // TCP segments is read below.
+                                buffer = new byte[_TcpClient.Available];
+                            }
 
-                        Analysis(buffer);
+                            // 确保读取缓冲区中的所有可用数据
+                            int count = _NetStream.Read(buffer, 0, buffer.Length);
+
+                            // A packet's length (bytes 2 and 3) counts all but its first 4 and last 2
+                            // bytes: a packet cut short is read to its end, or until the client closes.
+                            if (count >= 4 && buffer[0] == 'T' && buffer[1] == 'Z' && (buffer[2] << 8 | buffer[3]) + 6 > count)
+                            {
+                                Array.Resize(ref buffer, (buffer[2] << 8 | buffer[3]) + 6);
+                                for (int read = 1; read > 0 && count < buffer.Length; count += read)
+                                {
+                                    read = _NetStream.Read(buffer, count, buffer.Length - count);
+                                }
+                                Array.Resize(ref buffer, count);
+                            }
+
+                            string hex = BitConverter.ToString(buffer, 0, buffer.Length).Replace("-", "");
+                            string ascii = System.Text.Encoding.ASCII.GetString(buffer, 0, buffer.Length).Trim('\0');
+                            Print($"HEX:{hex} ASCII:{ascii}");
+
+                            Analysis(buffer);
+                        }
+                        else if (_TcpClient.Client.Poll(0, SelectMode.SelectRead) && _TcpClient.Available == 0)
+                        {
+                            // Readable with nothing to read: the client has closed.
+                            _TcpClient.Close();
+                            _TcpClient = null;
+                        }
                     }
-                    else if (_TcpClient.Client.Poll(0, SelectMode.SelectRead) && _TcpClient.Available == 0)
+                    catch (Exception ex) when (ex is System.IO.IOException || ex is SocketException)
                     {
-                        // Readable with nothing to read: the client has closed.
-                        _TcpClient.Close();
+                        // The client reset the connection: it is dropped, so the next one is accepted.
+                        _TcpClient?.Close();
                         _TcpClient = null;
                     }
 
