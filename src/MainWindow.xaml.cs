@@ -75,14 +75,9 @@ namespace WpfApplication1
                         // arrives.
                         if (_TcpClient.Connected && _NetStream.DataAvailable)
                         {
-                            Byte[] buffer = null;
-
-                            if (buffer == null || buffer.Length != _TcpClient.Available)
-                            {
-                                // Sized to what has arrived so far; the rest of a packet split across
-                                // TCP segments is read below.
-                                buffer = new byte[_TcpClient.Available];
-                            }
+                            // Sized to what has arrived so far; the rest of a packet split across
+                            // TCP segments is read below.
+                            Byte[] buffer = new byte[_TcpClient.Available];
 
                             // 确保读取缓冲区中的所有可用数据
                             int count = _NetStream.Read(buffer, 0, buffer.Length);
