@@ -147,7 +147,7 @@ namespace WpfApplication1
                         ret = "IMEI：" + msg.IMEI + " => Analysis Success";
                         ret += JsonConvert.SerializeObject(msg);
 
-                        List<TZONE.RD06_WiFi.Protocols.TAG> tags = new TZONE.RD06_WiFi.Protocols.TAG().ConvertTag06(msg.TagList);
+                        List<TAG> tags = new TAG().ConvertTag06(msg.TagList);
                         if (tags != null && tags.Count() > 0)
                         {
                             ret += "\r\nTagList:\r\n";
