@@ -70,7 +70,7 @@ namespace WpfApplication1
                             _NetStream = _TcpClient.GetStream();
                         }
 
-                        // Without this check, the loop calls Read only when bytes are already waiting,
+                        // With this check, the loop calls Read only when bytes are already waiting,
                         // so it never blocks; when nothing is waiting it spins at full CPU until data
                         // arrives.
                         if (_TcpClient.Connected && _NetStream.DataAvailable)
